@@ -595,21 +595,25 @@ namespace SolroRio
 
                         if (!detailTable.Columns.Contains(table.TableName + "_Id"))
                             detailTable.Columns.Add(table.TableName + "_Id", typeof(string));
+                        if (!table.Columns.Contains(table.TableName + "_Id"))
+                            table.Columns.Add(table.TableName + "_Id", typeof(string));
 
                         foreach (DataRow parentRow in table.Rows)
                         {
+                            // Ana kaydin ID'si: daha once yazilmis _Id, yoksa id, o da yoksa (ya da null ise) Guid.
+                            // Ayni deger ana kaydin "<Tablo>_Id" kolonuna ve detay satirlarina yazilir.
+                            if (parentRow.IsNull(table.TableName + "_Id"))
+                                parentRow[table.TableName + "_Id"] = table.Columns.Contains("id") && !parentRow.IsNull("id")
+                                    ? parentRow["id"].ToString() : Guid.NewGuid().ToString();
+                            var parentId = parentRow[table.TableName + "_Id"].ToString();
+
                             var subTable = parentRow[col] as DataTable;
                             if (subTable != null)
                             {
-                                // Alt tablonun kolonlari detay tablosuna eklenir, ardindan ana kaydin ID'si (varsa id, yoksa Guid) belirlenir.
+                                // Alt tablonun kolonlari detay tablosuna eklenir.
                                 foreach (System.Data.DataColumn subCol in subTable.Columns)
                                     if (!detailTable.Columns.Contains(subCol.ColumnName))
                                         detailTable.Columns.Add(subCol.ColumnName, subCol.DataType);
-
-                                // Without an "id" column this indexer throws. A DBNull id gives an
-                                // empty string rather than a Guid, because DBNull's ToString
-                                // returns "".
-                                var parentId = parentRow["id"]?.ToString() ?? Guid.NewGuid().ToString();
 
                                 foreach (DataRow subRow in subTable.Rows)
                                 {
@@ -624,15 +628,8 @@ namespace SolroRio
                             }
                         }
 
-                        // Ana tabloda nested tablo kolonu kaldirilir, yerine ID kolonu eklenir
+                        // Ana tabloda nested tablo kolonu kaldirilir; ID kolonu yukarida eklendi
                         table.Columns.Remove(col);
-                        // Parent and detail rows are linked only through "id"; the Guids used for
-                        // missing ids above are not written to the parent.
-                        if (!table.Columns.Contains(table.TableName + "_Id"))
-                            table.Columns.Add(table.TableName + "_Id", typeof(string));
-
-                        foreach (DataRow parentRow in table.Rows)
-                            parentRow[table.TableName + "_Id"] = parentRow["id"]?.ToString();
 
                         string relName = table.TableName + "_" + detailTableName;
                         if (!dataSet.Relations.Contains(relName))

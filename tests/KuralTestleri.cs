@@ -106,6 +106,7 @@ namespace SolroRio.Tests
 
         [Theory]
         [InlineData(@"{""Siparis"":[{""id"":7,""Kalemler"":[{""ad"":""a""}]},{""id"":8,""Kalemler"":[{""ad"":""b""},{""ad"":""c""}]}]}", "7")]
+        [InlineData(@"{""Siparis"":[{""no"":1,""Kalemler"":[{""ad"":""a""}]},{""no"":2,""id"":null,""Kalemler"":[{""ad"":""b""},{""ad"":""c""}]}]}", null)]
         public void ExtractNestedTables_DetaylariKendiAnaKaydinaBaglar(string json, string ilkAnahtar)
         {
             var dataSet = JsonConvert.DeserializeObject<DataSet>(json);
