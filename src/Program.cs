@@ -189,7 +189,7 @@ namespace SolroRio
                     SablonSemasiniTamamla(report, dataSet, frx);
 
                     // Each run writes a uniquely named temp XML, so runs in parallel never share a
-                    // data file. The file is not deleted here.
+                    // data file. The file is deleted once the report is done.
                     string xmlPath = Path.Combine(Path.GetTempPath(), "live_data_" + Guid.NewGuid().ToString() + ".xml");
                     dataSet.WriteXml(xmlPath, XmlWriteMode.WriteSchema);
 
@@ -300,6 +300,7 @@ namespace SolroRio
                     {
                         Console.WriteLine("[Hata] Geçersiz işlem tipi: " + processType);
                     }
+                    File.Delete(xmlPath);
                 }
             }
             catch (Exception ex)
