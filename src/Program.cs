@@ -138,10 +138,10 @@ namespace SolroRio
                     {
                         // Fallback for running from a build output folder, four levels below a
                         // folder that holds Designer.
-                        string relativeFrameworkPath = Path.Combine(baseExecDir, "..", "..", "..", "..", "Designer", "Designer.exe");
-                        if (File.Exists(relativeFrameworkPath))
+                        string relativeDesignerPath = Path.Combine(baseExecDir, "..", "..", "..", "..", "Designer", "Designer.exe");
+                        if (File.Exists(relativeDesignerPath))
                         {
-                            designerPath = relativeFrameworkPath;
+                            designerPath = relativeDesignerPath;
                         }
                     }
 
@@ -288,8 +288,8 @@ namespace SolroRio
 
                         // A seconds-resolution timestamp keeps earlier exports. "rapor.frx"
                         // becomes e.g. "rapor_20240101_120000.pdf" in the same folder.
-                        string ticks = "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".pdf";
-                        string exportPath = Path.ChangeExtension(templatePath, null) + ticks;
+                        string timestampSuffix = "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".pdf";
+                        string exportPath = Path.ChangeExtension(templatePath, null) + timestampSuffix;
 
                         PDFSimpleExport pdfExport = new PDFSimpleExport();
                         report.Export(pdfExport, exportPath);
@@ -424,17 +424,17 @@ namespace SolroRio
         {
             // Matches are collected first and disposed afterwards, because disposing changes the
             // dictionary while AllObjects is being walked.
-            var egzersizler = new List<DataSourceBase>();
+            var cakisanlar = new List<DataSourceBase>();
             foreach (var o in report.Dictionary.AllObjects)
             {
                 if (o is TableDataSource ts && !string.IsNullOrEmpty(ts.Name))
                 {
                     if (dataSet.Tables.Contains(ts.Name)
                         || (!string.IsNullOrEmpty(ts.Alias) && dataSet.Tables.Contains(ts.Alias)))
-                        egzersizler.Add(ts);
+                        cakisanlar.Add(ts);
                 }
             }
-            foreach (var ts in egzersizler)
+            foreach (var ts in cakisanlar)
             {
                 // Detaching from the parent removes the source from the dictionary before Dispose.
                 if (ts.Parent != null) ts.Parent = null;
