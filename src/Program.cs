@@ -37,8 +37,7 @@ namespace SolroRio
             {
                 try
                 {
-                    string designerTemplatePath = templatePath;
-                    string templateDir = Path.GetDirectoryName(designerTemplatePath);
+                    string templateDir = Path.GetDirectoryName(templatePath);
                     if (!string.IsNullOrEmpty(templateDir) && !Directory.Exists(templateDir))
                         Directory.CreateDirectory(templateDir);
 
@@ -46,10 +45,10 @@ namespace SolroRio
                     {
                         // The raw XML is read before Load so that band and relation names stay
                         // available even when Load cannot resolve their data sources.
-                        var frx = FrxBilgi.Oku(designerTemplatePath);
-                        if (File.Exists(designerTemplatePath))
+                        var frx = FrxBilgi.Oku(templatePath);
+                        if (File.Exists(templatePath))
                         {
-                            report.Load(designerTemplatePath);
+                            report.Load(templatePath);
                         }
 
                         var jsonContent = File.ReadAllText(jsonDataPath, Encoding.UTF8);
@@ -128,7 +127,7 @@ namespace SolroRio
                         // The same assembly list is set in both modes so that script compilation
                         // sees the same references either way.
                         report.ReferencedAssemblies = new string[] { "System.dll", "System.Drawing.dll", "System.Windows.Forms.dll", "System.Data.dll", "System.Xml.dll" };
-                        report.Save(designerTemplatePath);
+                        report.Save(templatePath);
                     }
 
                     string baseExecDir = AppDomain.CurrentDomain.BaseDirectory;
@@ -148,7 +147,7 @@ namespace SolroRio
                     if (File.Exists(designerPath))
                     {
                          // Designer.exe'nin belirli bir süre açık kalmasını beklemiyoruz, arka planda başlatıyoruz.
-                        System.Diagnostics.Process.Start(designerPath, $"\"{designerTemplatePath}\"");
+                        System.Diagnostics.Process.Start(designerPath, $"\"{templatePath}\"");
                         Console.WriteLine("[Bilgi] Tasarımcı başlatıldı: " + designerPath);
                     }
                     else
@@ -190,7 +189,7 @@ namespace SolroRio
 
                     // Each run writes a uniquely named temp XML, so runs in parallel never share a
                     // data file. The file is deleted once the report is done.
-                    string xmlPath = Path.Combine(Path.GetTempPath(), "live_data_" + Guid.NewGuid().ToString() + ".xml");
+                    string xmlPath = Path.Combine(Path.GetTempPath(), "live_data_" + Guid.NewGuid() + ".xml");
                     dataSet.WriteXml(xmlPath, XmlWriteMode.WriteSchema);
 
                     var bandAdlari = BandKaynakAdlariniTopla(report, frx);
@@ -274,9 +273,9 @@ namespace SolroRio
                         {
                             foreach (var o in report.PreparedPages.GetPage(p).AllObjects)
                             {
-                                if (o is FastReport.TextObject to && !string.IsNullOrWhiteSpace(to.Text))
+                                if (o is TextObject to && !string.IsNullOrWhiteSpace(to.Text))
                                 {
-                                    string col = to.TextFill is FastReport.SolidFill sf ? $"{sf.Color.R},{sf.Color.G},{sf.Color.B}" : to.TextFill.ToString();
+                                    string col = to.TextFill is SolidFill sf ? $"{sf.Color.R},{sf.Color.G},{sf.Color.B}" : to.TextFill.ToString();
                                     Console.WriteLine($"[TXT] {to.Name} | {to.Text} | renk={col}");
                                 }
                             }
@@ -479,9 +478,8 @@ namespace SolroRio
                 if (string.IsNullOrEmpty(ds))
                 {
                     string relName = band.Relation?.Name ?? frx.BantIliskisi(band.Name);
-                    string child = band.Relation?.ChildDataSource?.Name
-                                   ?? frx.IliskiBul(relName)?.Child;
-                    ds = child;
+                    ds = band.Relation?.ChildDataSource?.Name
+                         ?? frx.IliskiBul(relName)?.Child;
                     if (!string.IsNullOrEmpty(ds))
                         Console.WriteLine($"[BAND] {band.Name} kaynaksiz yuklendi -> iliski '{relName}' cocugu '{ds}' kullanilacak");
                 }
@@ -637,7 +635,7 @@ namespace SolroRio
                         {
                             // Constraints are off, so duplicate or empty ids do not stop the
                             // relation from being created.
-                            var rel = new System.Data.DataRelation(relName, table.Columns[table.TableName + "_Id"], detailTable.Columns[table.TableName + "_Id"], false);
+                            var rel = new DataRelation(relName, table.Columns[table.TableName + "_Id"], detailTable.Columns[table.TableName + "_Id"], false);
                             rel.Nested = true;
                             dataSet.Relations.Add(rel);
                         }
