@@ -556,7 +556,7 @@ namespace SolroRio
         // ana tabloya "<Tablo>_Id" kolonu üzerinden ilişkiyle bağlar.
         public static void ExtractNestedTables(DataSet dataSet)
         {
-            // 1. İsimsiz ya da varsayılan adlı tablolara isim ver
+            // İsimsiz ya da varsayılan adlı tablolara isim ver
             for (int i = 0; i < dataSet.Tables.Count; i++)
             {
                 if (string.IsNullOrEmpty(dataSet.Tables[i].TableName) || dataSet.Tables[i].TableName.StartsWith("Table", StringComparison.OrdinalIgnoreCase))
